@@ -106,8 +106,6 @@ namespace Lannovo
             if (m.Launcher <= Build.Version) return false;
             Status = "Обновление лаунчера";
             Detail = "L2Lannovo.exe";
-            Interlocked.Exchange(ref Done, 0);
-            Interlocked.Exchange(ref Total, 0);
             byte[] data;
             Downloading = true;
             try
