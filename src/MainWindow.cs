@@ -573,10 +573,10 @@ namespace Lannovo
                 }
             // The active theme icon gets the fixed dark stroke, and the other one the theme's Icon
             // colour.
-            var gold = Brush("#2A1D0C");
-            var toggle = Brush(p["Icon"]);
-            _sun.Stroke = name == "light" ? gold : toggle;
-            _moon.Stroke = name == "dark" ? gold : toggle;
+            var active = Brush("#2A1D0C");
+            var inactive = Brush(p["Icon"]);
+            _sun.Stroke = name == "light" ? active : inactive;
+            _moon.Stroke = name == "dark" ? active : inactive;
             }
 
         Button NewsCard(string date, string title, string text)
