@@ -52,7 +52,7 @@ namespace Lannovo
             }
 
         // Версия списка, с которой клиент последний раз сошёлся, - в папке клиента
-        string Recorded { get { return Path.Combine(_root, "L2Lannovo.version"); } }
+        string VersionFile { get { return Path.Combine(_root, "L2Lannovo.version"); } }
 
         HttpWebRequest Request(string url)
             {
@@ -150,7 +150,7 @@ namespace Lannovo
         public List<Entry> Check(Manifest m, bool full)
             {
             long recorded;
-            bool hash = full || !File.Exists(Recorded) || !long.TryParse(File.ReadAllText(Recorded), out recorded) || recorded != m.Version;
+            bool hash = full || !File.Exists(VersionFile) || !long.TryParse(File.ReadAllText(VersionFile), out recorded) || recorded != m.Version;
             Status = hash ? "Проверка файлов" : "Быстрая проверка";
             var todo = new List<Entry>();
             var same = new List<Entry>();
@@ -206,7 +206,7 @@ namespace Lannovo
 
         public void Finish(Manifest m)
             {
-            File.WriteAllText(Recorded, m.Version.ToString());
+            File.WriteAllText(VersionFile, m.Version.ToString());
             }
 
         // Русская форма слова для числа: 1 файл, 2 файла, 5 файлов
