@@ -8,7 +8,7 @@ namespace Lannovo
     // Updater в том порядке, в каком его зовёт MainWindow.StartUpdate
     public class UpdaterTests : IDisposable
         {
-        const long List = 202612011200;
+        const long ListVersion = 202612011200;
         readonly FileServer _server = new FileServer();
         readonly string _client = FileServer.TempDir();
         readonly Updater _upd;
@@ -32,7 +32,7 @@ namespace Lannovo
             FileServer.Put(_server.Dir, "system/Engine.dll", "engine");
             FileServer.Put(_server.Dir, "system/l2.ini", "ini, new");
             FileServer.Put(_server.Dir, "maps/17_25.unr", "map");
-            _server.Manifest(List, Build.Version);
+            _server.Manifest(ListVersion, Build.Version);
             FileServer.Put(_client, "system/Engine.dll", "engine");
             FileServer.Put(_client, "system/l2.ini", "ini");
 
@@ -53,7 +53,7 @@ namespace Lannovo
         public void QuickCheckComparesSizesUntilListChanges()
             {
             FileServer.Put(_server.Dir, "system/l2.ini", "abc");
-            _server.Manifest(List, Build.Version);
+            _server.Manifest(ListVersion, Build.Version);
             FileServer.Put(_client, "system/l2.ini", "abc");
             Manifest m = _upd.FetchManifest();
             _upd.Finish(m);
@@ -61,7 +61,7 @@ namespace Lannovo
 
             Assert.Empty(_upd.Check(m, false));
             Assert.Single(_upd.Check(m, true));
-            m.Version = List + 1;
+            m.Version = ListVersion + 1;
             Assert.Single(_upd.Check(m, false));
             }
 
@@ -69,7 +69,7 @@ namespace Lannovo
         public void WrongBytesLeaveFileInPlace()
             {
             FileServer.Put(_server.Dir, "system/l2.ini", "good");
-            _server.Manifest(List, Build.Version);
+            _server.Manifest(ListVersion, Build.Version);
             FileServer.Put(_server.Dir, "system/l2.ini", "evil");
             FileServer.Put(_client, "system/l2.ini", "old");
 
@@ -91,7 +91,7 @@ namespace Lannovo
         public void NewerLauncherWithBadSignatureIsRefused()
             {
             FileServer.Put(_server.Dir, "L2Lannovo.exe", "not a signed launcher");
-            _server.Manifest(List, Build.Version + 1);
+            _server.Manifest(ListVersion, Build.Version + 1);
             Manifest m = _upd.FetchManifest();
             Assert.Throws<UpdateException>(delegate { _upd.SelfUpdate(m); });
             Assert.False(_upd.Downloading);
